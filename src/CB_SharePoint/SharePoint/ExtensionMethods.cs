@@ -1,0 +1,3 @@
+namespace CB_SharePoint.SharePoint
+{
+}
