@@ -52,10 +52,7 @@ namespace CB_SharePoint
                 // bitonal scans.
                 Bitmap stamped;
                 using (var image = this.m_Page.GetImage())
-                {
                     stamped = new Bitmap(image);
-                    stamped.SetResolution(image.HorizontalResolution, image.VerticalResolution);
-                }
                 using (var graphics = Graphics.FromImage(stamped))
                 using (var stamp = Common.CommonRes.DemoStamp)
                     graphics.DrawImage(stamp, 0, 0, stamp.Width, stamp.Height);

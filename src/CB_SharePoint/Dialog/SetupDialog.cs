@@ -11,13 +11,10 @@ using SharePoint = CB_SharePoint.SharePoint;
 
 namespace CB_SharePoint.Dialog
 {
-    /// <summary>
-    /// The export setup dialog. Set values are kept and preselected whenever a list is refilled;
-    /// every message goes to the status label.
-    /// </summary>
+    /// <summary>The export setup dialog. Set values are kept and preselected when a list is refilled.</summary>
     class SetupDialog : Form
     {
-        /// <summary>A combo box entry: the value kept and the text shown.</summary>
+        /// <summary>A list entry: its value and its text.</summary>
         private class Item
         {
             internal readonly object Value;
@@ -39,7 +36,7 @@ namespace CB_SharePoint.Dialog
         private readonly TableLayoutPanel mappingPanel = new TableLayoutPanel { ColumnCount = 2, AutoScroll = true, GrowStyle = TableLayoutPanelGrowStyle.AddRows };
         private readonly TextEdit documentNameBox = new TextEdit();
         private readonly TextBox dateFormatBox = new TextBox();
-        private readonly CheckBox logBox = new CheckBox { Text = "Log the SharePoint answers", AutoSize = true };
+        private readonly CheckBox logBox = new CheckBox { Text = "Log SharePoint answers", AutoSize = true };
         private readonly TextBox activationCodeBox = new TextBox();
         private readonly Label statusLabel = new Label { AutoSize = true, MaximumSize = new Size(420, 0) };
 
@@ -48,6 +45,7 @@ namespace CB_SharePoint.Dialog
         private readonly BarManager m_BarManager = new BarManager();
         private readonly PopupMenu m_Menu;
         private SharePoint.SharePointConnector m_Connector;
+        private bool m_Connected;
         private bool m_Filling;
 
         private Guid m_FileType = Guid.Empty;
@@ -64,8 +62,6 @@ namespace CB_SharePoint.Dialog
             this.ClientSize = new Size(560, 640);
             this.MinimizeBox = false;
             this.MaximizeBox = false;
-            this.ShowInTaskbar = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
             this.m_Table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             this.m_Table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             this.m_Table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
@@ -81,8 +77,7 @@ namespace CB_SharePoint.Dialog
             this.Add("Content type field:", this.contentTypeFieldBox, "contentTypeFieldBox");
             this.Add("File type:", this.fileTypeBox, "fileTypeBox");
             this.Add("Index fields:", this.mappingPanel, "mappingPanel");
-            this.m_Table.RowStyles[this.m_Table.RowCount - 1].SizeType = SizeType.Percent;
-            this.m_Table.RowStyles[this.m_Table.RowCount - 1].Height = 100;
+            this.m_Table.RowStyles[this.m_Table.RowCount - 1] = new RowStyle(SizeType.Percent, 100);
             var menuButton = NewButton("<...>", "menuButton", null);
             this.Add("Document name:", this.documentNameBox, "documentNameBox", menuButton);
             this.Add("Date format:", this.dateFormatBox, "dateFormatBox");
@@ -103,24 +98,9 @@ namespace CB_SharePoint.Dialog
             this.fileTypeBox.Items.AddRange(exporters.OfType<IDocumentOutputConverter>().Select(exporter => new Item(exporter.Id, exporter.Name)).ToArray());
             this.contentTypeFieldBox.Items.AddRange(this.LabelItems().ToArray());
 
-            // A choice made by the user is kept as the preselection for the next refill.
-            this.libraryBox.SelectedIndexChanged += (s, e) =>
-            {
-                if (!this.m_Filling)
-                {
-                    this.m_Library = this.libraryBox.SelectedItem as SharePoint.Library ?? this.m_Library;
-                    this.LoadContentTypes();
-                }
-            };
-            this.contentTypeBox.SelectedIndexChanged += (s, e) =>
-            {
-                if (!this.m_Filling)
-                {
-                    this.m_ContentType = this.contentTypeBox.SelectedItem as SharePoint.ContentType ?? this.m_ContentType;
-                    this.LoadFields();
-                }
-            };
-            this.FormClosed += (s, e) => this.Disconnect();
+            this.libraryBox.SelectedIndexChanged += (s, e) => { if (!this.m_Filling) this.LoadContentTypes(); };
+            this.contentTypeBox.SelectedIndexChanged += (s, e) => { if (!this.m_Filling) this.LoadFields(); };
+            this.FormClosed += (s, e) => this.m_Connector?.Close();
 
             // Fills the index fields' show values, so it comes before any name is localised.
             this.m_Menu = new PopupMenu(this.m_BarManager);
@@ -135,7 +115,7 @@ namespace CB_SharePoint.Dialog
         internal string Domain { get { return this.domainBox.Text; } set { this.domainBox.Text = value; } }
         internal string DateFormat { get { return this.dateFormatBox.Text; } set { this.dateFormatBox.Text = value; } }
         internal int Timeout { get { return (int)this.timeoutBox.Value; } set { this.timeoutBox.Value = Math.Max(0, value); } }
-        internal bool Connected { get { return this.m_Connector != null; } }
+        internal bool Connected { get { return this.m_Connected; } }
         internal bool Log { get { return this.logBox.Checked; } }
 
         internal Guid FileType
@@ -162,15 +142,10 @@ namespace CB_SharePoint.Dialog
             set { this.m_ContentType = value; Select(this.contentTypeBox, value.Id); }
         }
 
-        /// <summary>
-        /// Keys are the content type's field ids, values the job's index field labels ("" = none).
-        /// </summary>
+        /// <summary>Content type field id to the job's index field label ("" = none).</summary>
         internal Dictionary<string, string> IndexFieldMapping
         {
-            get
-            {
-                return !this.Connected ? new Dictionary<string, string>(this.m_Mapping) : this.mappingPanel.Controls.OfType<ComboBox>().ToDictionary(box => box.Name, box => (string)Value(box, string.Empty));
-            }
+            get { return !this.Connected ? new Dictionary<string, string>(this.m_Mapping) : this.mappingPanel.Controls.OfType<ComboBox>().ToDictionary(box => box.Name, box => (string)Value(box, string.Empty)); }
             set
             {
                 this.m_Mapping = new Dictionary<string, string>(value);
@@ -179,7 +154,7 @@ namespace CB_SharePoint.Dialog
             }
         }
 
-        /// <summary>Shown localised; given back normalised, which throws for an invalid name.</summary>
+        /// <summary>Shown localised, given back normalised (throws if invalid).</summary>
         internal string DocumentName
         {
             get { return EvaluateDocumentName.Instance.Normalize(this.documentNameBox.Text); }
@@ -194,9 +169,17 @@ namespace CB_SharePoint.Dialog
             return this.ShowDialog();
         }
 
+        /// <summary>A reconnect preselects the choices made so far.</summary>
         private void Connect()
         {
-            this.Disconnect();
+            if (this.Connected)
+            {
+                this.m_Library = this.Library;
+                this.m_ContentType = this.ContentType;
+            }
+            this.m_Connector?.Close();
+            this.m_Connector = null;
+            this.m_Connected = false;
             var libraries = new SharePoint.Library[0];
             this.Try(() =>
             {
@@ -205,33 +188,24 @@ namespace CB_SharePoint.Dialog
                     connector.LogFolder = Utilities.GetSpecialName(Utilities.SpecialName.ExportLogDirectory, ExportConnector.StringId);
                 libraries = connector.GetLibraries();
                 this.m_Connector = connector;
+                this.m_Connected = true;
                 this.Status("Connected.", false);
             });
             this.Fill(this.libraryBox, libraries, this.m_Library.Id);
             this.LoadContentTypes();
         }
 
-        private void Disconnect()
-        {
-            if (this.m_Connector != null)
-                this.m_Connector.Close();
-            this.m_Connector = null;
-        }
-
         private void LoadContentTypes()
         {
             var library = this.libraryBox.SelectedItem as SharePoint.Library;
             var contentTypes = new SharePoint.ContentType[0];
-            if (this.Connected && library != null)
+            if (this.m_Connector != null && library != null)
                 this.Try(() => contentTypes = this.m_Connector.GetContentTypes(library));
             this.Fill(this.contentTypeBox, contentTypes, this.m_ContentType.Id);
             this.LoadFields();
         }
 
-        /// <summary>
-        /// One row per field of the chosen content type. The choices shown so far go into the
-        /// mapping first, so a field met again keeps its label.
-        /// </summary>
+        /// <summary>One row per field of the content type; the choices shown are kept first.</summary>
         private void LoadFields()
         {
             foreach (var box in this.mappingPanel.Controls.OfType<ComboBox>())
@@ -240,7 +214,7 @@ namespace CB_SharePoint.Dialog
 
             var library = this.libraryBox.SelectedItem as SharePoint.Library;
             var contentType = this.contentTypeBox.SelectedItem as SharePoint.ContentType;
-            if (!this.Connected || library == null || contentType == null)
+            if (this.m_Connector == null || library == null || contentType == null)
                 return;
             this.Try(() =>
             {
@@ -257,8 +231,7 @@ namespace CB_SharePoint.Dialog
 
         private string MappedLabel(string fieldId)
         {
-            string label;
-            return this.m_Mapping.TryGetValue(fieldId, out label) ? label : string.Empty;
+            return this.m_Mapping.TryGetValue(fieldId, out string label) ? label : string.Empty;
         }
 
         private IEnumerable<Item> LabelItems()
@@ -308,7 +281,6 @@ namespace CB_SharePoint.Dialog
             this.statusLabel.ForeColor = error ? Color.Red : SystemColors.ControlText;
         }
 
-        /// <summary>Adds a row: caption, control, and the button if any (else the control spans it).</summary>
         private void Add(string caption, Control control, string name, Button button = null)
         {
             var row = this.m_Table.RowCount++;
@@ -335,12 +307,10 @@ namespace CB_SharePoint.Dialog
             this.m_Filling = false;
         }
 
-        /// <summary>What an entry is matched by: the value of an Item, else the Id.</summary>
+        /// <summary>An entry's match key: an Item's value, else the Id.</summary>
         private static object Key(object item)
         {
-            var library = item as SharePoint.Library;
-            var contentType = item as SharePoint.ContentType;
-            return library != null ? library.Id : contentType != null ? contentType.Id : ((Item)item).Value;
+            return item is SharePoint.Library library ? library.Id : item is SharePoint.ContentType type ? type.Id : ((Item)item).Value;
         }
 
         private static void Select(ComboBox box, object key)
@@ -366,8 +336,7 @@ namespace CB_SharePoint.Dialog
         private static Button NewButton(string text, string name, EventHandler click)
         {
             var button = new Button { Text = text, Name = name, AutoSize = true };
-            if (click != null)
-                button.Click += click;
+            button.Click += click;
             return button;
         }
     }

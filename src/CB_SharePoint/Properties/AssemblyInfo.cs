@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 [assembly: AssemblyTitle("CB_SharePoint")]
@@ -7,3 +8,4 @@ using System.Runtime.InteropServices;
 [assembly: Guid("6f1d3a52-8c47-4e0b-9b1e-2f7a5d6c3e81")]
 [assembly: AssemblyVersion("3.2.0.0")]
 [assembly: AssemblyFileVersion("3.2.0.0")]
+[assembly: InternalsVisibleTo("CB_SharePoint.Tests")]
