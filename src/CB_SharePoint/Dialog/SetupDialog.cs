@@ -11,19 +11,19 @@ using SharePoint = CB_SharePoint.SharePoint;
 
 namespace CB_SharePoint.Dialog
 {
-    /// <summary>The export setup dialog. Set values are kept and preselected when a list is refilled.</summary>
+    /// <summary>The export setup dialog. Set values are preselected when a list is refilled.</summary>
     class SetupDialog : Form
     {
         /// <summary>A list entry: its value and its text.</summary>
         private class Item
         {
-            internal readonly object Value;
-            internal readonly string Text;
+            internal object Value;
+            internal string Text;
             internal Item(object value, string text) { this.Value = value; this.Text = text; }
             public override string ToString() { return this.Text; }
         }
 
-        private readonly TableLayoutPanel m_Table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, Padding = new Padding(6) };
+        private readonly TableLayoutPanel m_Table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3 };
         private readonly TextBox urlBox = new TextBox();
         private readonly TextBox userBox = new TextBox();
         private readonly TextBox passwordBox = new TextBox { UseSystemPasswordChar = true };
@@ -48,7 +48,7 @@ namespace CB_SharePoint.Dialog
         private bool m_Connected;
         private bool m_Filling;
 
-        private Guid m_FileType = Guid.Empty;
+        private Guid m_FileType;
         private SharePoint.Library m_Library = new SharePoint.Library();
         private SharePoint.ContentType m_ContentType = new SharePoint.ContentType();
         private Dictionary<string, string> m_Mapping = new Dictionary<string, string>();
@@ -77,12 +77,19 @@ namespace CB_SharePoint.Dialog
             this.Add("Content type field:", this.contentTypeFieldBox, "contentTypeFieldBox");
             this.Add("File type:", this.fileTypeBox, "fileTypeBox");
             this.Add("Index fields:", this.mappingPanel, "mappingPanel");
-            this.m_Table.RowStyles[this.m_Table.RowCount - 1] = new RowStyle(SizeType.Percent, 100);
+            var row = this.m_Table.RowCount - 1;
+            this.m_Table.RowStyles[row] = new RowStyle(SizeType.Percent, 100);
+            this.m_Table.GetControlFromPosition(0, row).Anchor = AnchorStyles.Top | AnchorStyles.Left;
             var menuButton = NewButton("<...>", "menuButton", null);
             this.Add("Document name:", this.documentNameBox, "documentNameBox", menuButton);
             this.Add("Date format:", this.dateFormatBox, "dateFormatBox");
             this.Add("Log:", this.logBox, "logBox");
-            this.Add("Activation code:", this.activationCodeBox, "activationCodeBox", NewButton("Activate...", "activateButton", (s, e) => this.ActivateConnector()));
+            this.Add("Activation code:", this.activationCodeBox, "activationCodeBox", NewButton("Activate...", "activateButton", (s, e) => this.Try(() =>
+            {
+                ExportConnectorSettings.Instance.Load(this.activationCodeBox.Text, this.m_LicenseData.SerialNumber, this.m_LicenseData.LicenseLevel);
+                ExportConnectorSettings.Instance.Save();
+                this.Status("The connector is activated.", false);
+            })));
 
             this.Add(string.Empty, this.statusLabel, "statusLabel");
             var okButton = NewButton("OK", "okButton", (s, e) => this.Accept());
@@ -114,7 +121,7 @@ namespace CB_SharePoint.Dialog
         internal string Password { get { return this.passwordBox.Text; } set { this.passwordBox.Text = value; } }
         internal string Domain { get { return this.domainBox.Text; } set { this.domainBox.Text = value; } }
         internal string DateFormat { get { return this.dateFormatBox.Text; } set { this.dateFormatBox.Text = value; } }
-        internal int Timeout { get { return (int)this.timeoutBox.Value; } set { this.timeoutBox.Value = Math.Max(0, value); } }
+        internal int Timeout { get { return (int)this.timeoutBox.Value; } set { this.timeoutBox.Value = value; } }
         internal bool Connected { get { return this.m_Connected; } }
         internal bool Log { get { return this.logBox.Checked; } }
 
@@ -226,6 +233,8 @@ namespace CB_SharePoint.Dialog
                     this.mappingPanel.Controls.Add(NewLabel(field.Name));
                     this.mappingPanel.Controls.Add(box);
                 }
+                // An empty row takes the spare height.
+                this.mappingPanel.Controls.Add(new Label());
             });
         }
 
@@ -237,16 +246,6 @@ namespace CB_SharePoint.Dialog
         private IEnumerable<Item> LabelItems()
         {
             return new[] { new Item(string.Empty, "(none)") }.Concat(this.m_IndexFieldLabels.Select(label => new Item(label, label)));
-        }
-
-        private void ActivateConnector()
-        {
-            this.Try(() =>
-            {
-                ExportConnectorSettings.Instance.Load(this.activationCodeBox.Text, this.m_LicenseData.SerialNumber, this.m_LicenseData.LicenseLevel);
-                ExportConnectorSettings.Instance.Save();
-                this.Status("The export connector is activated.", false);
-            });
         }
 
         private void Accept()
@@ -299,10 +298,8 @@ namespace CB_SharePoint.Dialog
         private void Fill(ComboBox box, IEnumerable<object> items, object selected)
         {
             this.m_Filling = true;
-            box.BeginUpdate();
             box.Items.Clear();
             box.Items.AddRange(items.ToArray());
-            box.EndUpdate();
             Select(box, selected);
             this.m_Filling = false;
         }
