@@ -166,7 +166,7 @@ namespace DevExpress.XtraBars
         public bool IsLinkInMenu { get { return true; } }
     }
 
-    public class BarItemLinkCollection : List<BarItemLink>
+    public class BarItemLinkCollection
     {
         private readonly BarManager manager;
         private readonly ToolStripItemCollection items;
@@ -185,7 +185,6 @@ namespace DevExpress.XtraBars
             item.MenuItem.MouseEnter += (sender, e) => this.manager.OnHighlight(link);
             item.MenuItem.MouseLeave += (sender, e) => this.manager.OnHighlight(null);
             this.items.Add(item.MenuItem);
-            base.Add(link);
             return link;
         }
     }
