@@ -58,7 +58,8 @@ namespace ExpressHost
         }
 
         /// <summary>
-        /// EndBatch and EndRelease are called only once StartRelease has returned its handle.
+        /// EndBatch and EndRelease are called only once StartRelease has returned its handle. Each
+        /// document is released whole in the connector's multipage mode, else page by page.
         /// </summary>
         public static void Release(IReleaseScript2 connector, string settingsFile, Batch batch)
         {
@@ -70,7 +71,18 @@ namespace ExpressHost
             {
                 connector.StartBatch(batch);
                 for (int index = 0; index < batch.DocumentCount; ++index)
-                    connector.Release(batch.GetDocument(index));
+                {
+                    var document = batch.GetDocument(index);
+                    if (connector.WorkingMode == ReleaseMode.RELMODE_MULTIPAGE)
+                    {
+                        connector.Release(document);
+                        continue;
+                    }
+                    var documentHandle = connector.StartDocument(document);
+                    for (int page = 0; page < document.PageCount; ++page)
+                        connector.Release(document.GetPage(page));
+                    connector.EndDocument(document, documentHandle, ReleaseResult.RELRESULT_SUCCEEDED);
+                }
                 result = ReleaseResult.RELRESULT_SUCCEEDED;
             }
             finally

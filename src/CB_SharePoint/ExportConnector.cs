@@ -97,7 +97,7 @@ namespace CB_SharePoint
 
         public ReleaseMode WorkingMode
         {
-            get { return ReleaseMode.RELMODE_SINGLEPAGE; }
+            get { return ReleaseMode.RELMODE_MULTIPAGE; }
         }
 
         public bool IsSupported(ReleaseMode mode)
@@ -299,7 +299,7 @@ namespace CB_SharePoint
         private static string FormatSpan(TimeSpan span)
         {
             // Days are not printed. For example, 1 min 5 s 250 ms gives "0:01:05.250".
-            return string.Format("{0}:{1:00}:{2:00}.{3:0}", span.Hours, span.Minutes, span.Seconds, span.Milliseconds);
+            return string.Format("{0}:{1:00}:{2:00}.{3:000}", span.Hours, span.Minutes, span.Seconds, span.Milliseconds);
         }
 
         /// <summary>

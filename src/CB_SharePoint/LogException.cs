@@ -42,9 +42,9 @@ namespace CB_SharePoint
 
             string invariantTimeStamp;
             StreamWriter writer;
-            // Loops until the file opens. The timestamp, and so the file name, stays the same
-            // across attempts.
-            while (true)
+            // Another thread or machine may hold the file: tries up to 10 times, a moment apart and
+            // under a new timestamp, and so a new file name, before the error is let through.
+            for (int attempt = 1; ; ++attempt)
             {
                 try
                 {
@@ -54,8 +54,10 @@ namespace CB_SharePoint
                     string logPath = Path.Combine(logFolder, invariantTimeStamp + ".txt");
                     writer = File.AppendText(logPath);
                 }
-                catch (Exception)
+                catch (Exception) when (attempt < 10)
                 {   // Other Thread or Other Machine may write to Log at the same time
+                    System.Threading.Thread.Sleep(1);
+                    timeStamp = DateTime.Now;
                     continue;
                 }
                 break;

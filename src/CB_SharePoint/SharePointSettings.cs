@@ -216,6 +216,7 @@ namespace CB_SharePoint
                 this.IndexFieldMapping = setup.IndexFieldMapping;
                 this.DateFormat = setup.DateFormat;
             }
+            setup.Dispose();
         }
 
     }

@@ -83,8 +83,8 @@ namespace CB_SharePoint.Tests
             Assert.Equal(new Guid(guid), connector.Id);
             var info = connector.ProductInfos(new Dictionary<string, string[]>());
             Assert.Equal(new[] { "0", guid, "SharePoint (Server & Online)", "SharePoint", "3.2.0.0", "Kofax Express,Export Connectors", "Kofax Express,3.2" }, info["CB.Id"]);
-            Assert.True(connector.IsSupported(Kofax.Eclipse.Base.ReleaseMode.RELMODE_SINGLEPAGE));
-            Assert.False(connector.IsSupported(Kofax.Eclipse.Base.ReleaseMode.RELMODE_MULTIPAGE));
+            Assert.True(connector.IsSupported(Kofax.Eclipse.Base.ReleaseMode.RELMODE_MULTIPAGE));
+            Assert.False(connector.IsSupported(Kofax.Eclipse.Base.ReleaseMode.RELMODE_SINGLEPAGE));
         }
     }
 }

@@ -109,5 +109,19 @@ namespace CB_SharePoint.Tests
             });
             Assert.Equal(saved, Serialized(connector));
         }
+
+        private class SubMenuText : GALRANIA.Common.EvaluateText
+        {
+            internal override string Label() { return "Sub menus"; }
+            internal override GALRANIA.Common.EvaluateOption[] Options() { return new[] { new GALRANIA.Common.EvaluateOption("Menu", "Sub menu", "Option", "{Option}", "", "<Option>", true) }; }
+            internal override Syntax SyntaxCheck() { return Syntax.Text; }
+            internal override string OptionValue(string tag, bool allowAllFields) { return tag; }
+        }
+
+        [Fact]
+        public void AMenuCanStartWithASubMenu()
+        {
+            new SubMenuText().UpdateMenu(new DevExpress.XtraBars.PopupMenu(new DevExpress.XtraBars.BarManager()), (sender, e) => { });
+        }
     }
 }

@@ -185,7 +185,7 @@ namespace GALRANIA.Common
 						{
 							menu.ItemLinks.Add(buttonItem, radioGroup);
 						}
-						else if (string.IsNullOrEmpty(option.SubMenu))
+						else
 						{
 							// Consecutive options with the same Menu share one submenu; a new menu
 							// also clears the nested submenu.
@@ -195,18 +195,19 @@ namespace GALRANIA.Common
 								barSubItem[1] = null;
 								menu.ItemLinks.Add(barSubItem[0], radioGroup);
 							}
-							barSubItem[0].ItemLinks.Add(buttonItem);
-						}
-						else
-						{
-							if ((null == barSubItem[1]) || (barSubItem[1].Caption != option.SubMenu))
+							if (string.IsNullOrEmpty(option.SubMenu))
 							{
-								barSubItem[1] = new BarSubItem(menu.Manager, option.SubMenu);
-								// This assumes a Menu was set before any SubMenu; otherwise
-								// barSubItem[0] is null here.
-								barSubItem[0].ItemLinks.Add(barSubItem[1]);
+								barSubItem[0].ItemLinks.Add(buttonItem);
 							}
-							barSubItem[1].ItemLinks.Add(buttonItem);
+							else
+							{
+								if ((null == barSubItem[1]) || (barSubItem[1].Caption != option.SubMenu))
+								{
+									barSubItem[1] = new BarSubItem(menu.Manager, option.SubMenu);
+									barSubItem[0].ItemLinks.Add(barSubItem[1]);
+								}
+								barSubItem[1].ItemLinks.Add(buttonItem);
+							}
 						}
 					}
 
