@@ -1,3 +1,0 @@
-namespace CB_SharePoint.SharePoint
-{
-}
