@@ -178,10 +178,9 @@ namespace CB_SharePoint
                 // values, in index order.
                 this.m_IndexFieldValues = new List<string>();
 
-                for (int Index = 0; Index < document.IndexDataCount; ++Index)
+                for (int index = 0; index < document.IndexDataCount; ++index)
                 {
-                    var FieldValue = document.GetIndexDataValue(Index);
-                    this.m_IndexFieldValues.Add(FieldValue);
+                    this.m_IndexFieldValues.Add(document.GetIndexDataValue(index));
                 }
 
                 // The path is "<root>/<name>.<ext>". For example, root "/Docs", evaluated name
@@ -196,7 +195,7 @@ namespace CB_SharePoint
                 throw new Exception("Invalid document name.");
             }
 
-            IDictionary<string, string> IndexFieldMapping = new Dictionary<string, string>();
+            IDictionary<string, string> fieldValues = new Dictionary<string, string>();
 
             // Keys are library field ids and values are Express field labels. Empty labels and
             // null document values are left out, so those library fields are not sent.
@@ -207,7 +206,7 @@ namespace CB_SharePoint
                     var value = document.GetIndexDataValue(kvp.Value);
                     if (value != null)
                     {
-                        IndexFieldMapping.Add(kvp.Key, value);
+                        fieldValues.Add(kvp.Key, value);
                     }
                 }
             }
@@ -234,7 +233,7 @@ namespace CB_SharePoint
             {
                 this.m_Connector.UploadFile(tempFileName, this.m_Settings.Library,
                                             this.m_LibraryRootFolder, contentType, fullPath, indexFields,
-                                            IndexFieldMapping, this.m_Settings.DateFormat);
+                                            fieldValues, this.m_Settings.DateFormat);
             }
             catch (Exception ex)
             {
@@ -273,7 +272,7 @@ namespace CB_SharePoint
                         stage = "Re-upload";
                         this.m_Connector.UploadFile(tempFileName, this.m_Settings.Library, this.m_LibraryRootFolder,
                                                     contentType, fullPath, indexFields,
-                                                    IndexFieldMapping, this.m_Settings.DateFormat);
+                                                    fieldValues, this.m_Settings.DateFormat);
                         this.m_Log.Write("Retry succeeded", FormatSpan(DateTime.Now - start));
                         // A successful retry returns without rethrowing the original timeout.
                         return;
@@ -473,7 +472,7 @@ namespace CB_SharePoint
             }
             return indexFields;
         }
-        #endregion IReleaseScript v2
+        #endregion IReleaseScript2 Members
 
 
         #region IReleaseScript v1 Unused

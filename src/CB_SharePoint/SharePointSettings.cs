@@ -144,7 +144,7 @@ namespace CB_SharePoint
         /// Always writes version 2. The order of the writes must match case 2 of the constructor,
         /// and a layout change needs a new version number and case.
         /// </summary>
-        internal void Serialize(string StringId, Stream output)
+        internal void Serialize(string stringId, Stream output)
         {
             using (var writer = new Serializer(output))
             {
